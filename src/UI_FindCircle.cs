@@ -146,6 +146,7 @@ namespace Plugin.FindEdge
             tool.GetImage();
             tool.LoadFrom();
             loading = false;
+            tool.ShowContour(true);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

@@ -111,7 +111,7 @@ namespace HalconDotNet
         public static void SetSystem(HTuple systemParameter, HTuple value)
         {
             if (systemParameter.S == "flush_graphic")
-                HWindow.Flush = value.S == "true";
+                HWindow.SetFlush(value.S == "true");
         }
     }
 }

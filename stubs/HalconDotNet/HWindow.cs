@@ -14,6 +14,13 @@ namespace HalconDotNet
         {
             DoubleBuffered = true;
             HalconWindow = new HWindow(this);
+            HWindow.Flushed += Invalidate;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            HWindow.Flushed -= Invalidate;
+            base.Dispose(disposing);
         }
 
         public HWindow HalconWindow { get; }
@@ -30,7 +37,9 @@ namespace HalconDotNet
     public class HWindow : HHandle
     {
         /// <summary>Off while "flush_graphic" is "false": drawing then reaches the screen only when it is turned on again.</summary>
-        internal static bool Flush = true;
+        static bool Flush = true;
+        /// <summary>Raised when output is turned on again, so every window shows what was drawn meanwhile.</summary>
+        internal static event Action Flushed;
         readonly HWindowControl control;
         internal Bitmap Canvas = new Bitmap(1, 1);
         /// <summary>The image part shown: first row, first column, last row, last column.</summary>
@@ -40,6 +49,12 @@ namespace HalconDotNet
         float[] dash;
 
         internal HWindow(HWindowControl control) { this.control = control; }
+
+        internal static void SetFlush(bool on)
+        {
+            Flush = on;
+            if (on) Flushed?.Invoke();
+        }
 
         public void ClearWindow() => Draw(g => g.Clear(Color.Black));
 
@@ -67,9 +82,8 @@ namespace HalconDotNet
                     Draw(g =>
                     {
                         g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                        g.PixelOffsetMode = PixelOffsetMode.Half;
-                        g.DrawImage(image.View(), new RectangleF(0, 0, Canvas.Width, Canvas.Height),
-                            new RectangleF((float)Part[1], (float)Part[0], (float)(Part[3] - Part[1] + 1), (float)(Part[2] - Part[0] + 1)), GraphicsUnit.Pixel);
+                        PointF a = ToWindow(-0.5, -0.5), b = ToWindow(image.Height - 0.5, image.Width - 0.5);
+                        g.DrawImage(image.View(), new RectangleF(a.X, a.Y, b.X - a.X, b.Y - a.Y));
                     });
                     break;
                 case Runs region:
