@@ -1508,8 +1508,10 @@ namespace ZenviNo
                 }
                 finally
                 {
-                    // Always redraws the image with the final mask and leaves draw mode, even
-                    // after an error or an early return.
+                    // Always turns graphics output back on (the last pass may have held it back
+                    // with the mouse outside the window), redraws the image with the final mask
+                    // and leaves draw mode, even after an error or an early return.
+                    HOperatorSet.SetSystem("flush_graphic", "true");
                     UI_FindCircle.Instance.hWindow_Final1.HobjectToHimage(Image);
                     UI_FindCircle.Instance.hWindow_Final1.DispObj(final_region,"blue");
                     UI_FindCircle.Instance.hWindow_Final1.DrawModel = false;
