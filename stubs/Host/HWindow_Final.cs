@@ -122,10 +122,11 @@ namespace ZenviNo
 
         public HWindowControl getHWindowControl() => control;
 
-        /// <summary>Clears the window and shows the whole image.</summary>
+        /// <summary>Clears the window and shows the whole image; regions are outlined until SetDraw says otherwise.</summary>
         public void HobjectToHimage(HObject img)
         {
             image = img;
+            control.HalconWindow.SetDraw("margin");
             HOperatorSet.GetImageSize(img, out HTuple width, out HTuple height);
             control.HalconWindow.SetPart(0, 0, height - 1, width - 1);
             control.HalconWindow.ClearWindow();
