@@ -282,6 +282,9 @@ namespace ZenviNo
                             point1.Point.X = L_result1.Point.X;
                             point1.Point.Y = L_result1.Point.Y;
                             point1.U = L_result1.U;
+                            // The ROI follows only while L_result0 holds a pose, so the single
+                            // pose is kept there too.
+                            L_result0 = new List<XYU> { L_result1 };
                         }
                     }
                 }
@@ -1129,6 +1132,7 @@ namespace ZenviNo
                                     //创建圆，这里通过XY创建圆
                                     HOperatorSet.GenCircle(out HObject circle20, circleCenter11[D2].X, circleCenter11[D2].Y, circleCenter11[D2].R);
                                     HOperatorSet.SetColor(GetImageWindowControl().WindowHandle, "green");
+                                    HOperatorSet.DispObj(circle20, GetImageWindowControl().WindowHandle);
                                 }
 
                             }
@@ -1157,12 +1161,11 @@ namespace ZenviNo
                                 }
                                 HTuple Row3 = new HTuple();
                                 HTuple Column3 = new HTuple();
-                                // Indexes start at allInfos.Count − ignoreNum, so HTuple fills the
-                                // lower slots with defaults before the dropped points.
+                                // The dropped points, from index 0.
                                 for (int i = allInfos.Count - ignoreNum; i < allInfos.Count; i++)
                                 {
-                                    Row3[i] = allInfos[i].row;
-                                    Column3[i] = allInfos[i].col;
+                                    Row3[i - (allInfos.Count - ignoreNum)] = allInfos[i].row;
+                                    Column3[i - (allInfos.Count - ignoreNum)] = allInfos[i].col;
                                 }
                                 xldCont1.GenCrossContourXld(Row3, Column3, (Row_Left_top - Row1) / 90.0 + 1, 0);
                                 if (Runtool)
