@@ -644,7 +644,7 @@ namespace ZenviNo
                 // below stay in pixels.
                 UI_FindCircle.Instance.cNumeric5.Value = Math.Round(minRadius * Radiunum, 5).ToString();//最小半径
                 UI_FindCircle.Instance.cNumeric6.Value = Math.Round(maxRadius * Radiunum, 5).ToString();//最大半径
-                UI_FindCircle.Instance.cNumeric4.Value = Math.Round(maxD * Radiunum - minD, 5).ToString();//圆度
+                UI_FindCircle.Instance.cNumeric4.Value = Math.Round((maxD - minD) * Radiunum, 5).ToString();//圆度
 
                 UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.SetDraw("fill");
                 UI_FindCircle.Instance.hWindow_Final1.DispObj(Regiao, "white");

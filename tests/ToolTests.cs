@@ -150,6 +150,12 @@ public class ToolTests
         Assert.InRange(s.Number("平均直径"), s.Number("最小直径"), s.Number("最大直径"));
         Assert.InRange(s.Number("最小半径"), 49, 51);
         Assert.InRange(s.Number("最大半径"), 53, 55);
+
+        // Shown in the dialog at the scale factor, as the spread of the scaled diameters.
+        s.Show();
+        s.tool.Radiunum = 2;
+        Assert.True(s.tool.ExeModule());
+        Assert.Equal(2 * s.Number("圆度"), double.Parse(s.dialog.cNumeric4.Value), 3);
     }
 
     [Fact]
@@ -194,13 +200,15 @@ public class ToolTests
         Point target = s.dialog.hWindow_Final1.getHWindowControl().PointToScreen(new Point(176 * 640 / 480, 104 * 512 / 400));
         void Brush(RadioButton mode)
         {
-            var steps = new Queue<string>(new[] { $"mousemove {target.X} {target.Y}", "mousedown 1", "", "mouseup 1", "", "stop" });
+            // Stopped as the user does: by clicking 停止, so the last pass has the mouse outside the image.
+            Point stop = s.dialog.radioButton1.PointToScreen(new Point(8, s.dialog.radioButton1.Height / 2));
+            var steps = new Queue<string>(new[] { $"mousemove {target.X} {target.Y}", "mousedown 1", "", "mouseup 1", "", $"mousemove {stop.X} {stop.Y}", "", "click 1" });
             var timer = new Timer { Interval = 150 };
             timer.Tick += (o, e) =>
             {
                 string step = steps.Dequeue();
-                if (step == "stop") { timer.Stop(); s.dialog.radioButton1.Checked = true; }
-                else if (step != "") Process.Start(new ProcessStartInfo("xdotool", step) { UseShellExecute = false }).WaitForExit();
+                if (steps.Count == 0) timer.Stop();
+                if (step != "") Process.Start(new ProcessStartInfo("xdotool", step) { UseShellExecute = false }).WaitForExit();
             };
             timer.Start();
             mode.Checked = true;
@@ -212,6 +220,21 @@ public class ToolTests
         Brush(s.dialog.radioButton3);
         Assert.True(s.tool.ExeModule());
         Assert.Equal(30, EdgePoints(s));
+
+        // The window still refreshes: a run reaches the screen.
+        s.dialog.btn_run.PerformClick();
+        for (int i = 0; i < 20; i++) Application.DoEvents();
+        Control window = s.dialog.hWindow_Final1.getHWindowControl();
+        using (var screen = new Bitmap(window.Width, window.Height))
+        using (var drawn = new Bitmap(window.Width, window.Height))
+        {
+            using (Graphics g = Graphics.FromImage(screen))
+                g.CopyFromScreen(window.PointToScreen(Point.Empty), Point.Empty, screen.Size);
+            window.DrawToBitmap(drawn, new Rectangle(Point.Empty, drawn.Size));
+            for (int y = 0; y < drawn.Height; y += 4)
+                for (int x = 0; x < drawn.Width; x += 4)
+                    Assert.Equal(drawn.GetPixel(x, y), screen.GetPixel(x, y));
+        }
     }
 
     [Fact]
