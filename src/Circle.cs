@@ -7,7 +7,7 @@ namespace Plugin.FindEdge
     }
 
     /// <summary>An edge point and its distance to the fitted circle.</summary>
-    public class ttt
+    public class EdgePoint
     {
         public double row, col, distance;
     }

@@ -1071,7 +1071,7 @@ namespace ZenviNo
                             // Edge points that the ignore step sorts and trims.
                             contours = model.GetMetrologyObjectMeasures("all", "all", out HTuple Coordx, out HTuple Coordy);
 
-                            List<ttt> allInfos = new List<ttt>();
+                            List<EdgePoint> allInfos = new List<EdgePoint>();
                             //计算每个拟合点到结果圆的距离
                             for (int i = 0; i < Coordx.TupleLength(); i++)
                             {
@@ -1079,14 +1079,14 @@ namespace ZenviNo
                                 // contour (no circle found) makes this throw, and the outer catch
                                 // then fails the run.
                                 HOperatorSet.DistancePc(xldCont11, Coordx[i], Coordy[i], out HTuple distance, out HTuple angle);
-                                ttt info = new ttt();
+                                EdgePoint info = new EdgePoint();
                                 info.row = (double)Coordx[i];
                                 info.col = (double)Coordy[i];
                                 info.distance = distance.D;
                                 allInfos.Add(info);
                             }
 
-                            ttt tmp;
+                            EdgePoint tmp;
                             //排序
                             for (int i = 0; i < allInfos.Count - 1; i++)
                             {
