@@ -572,41 +572,39 @@ namespace ZenviNo
         }
 
         /// <summary>
-        /// Scores the roundness of the edge points (row, col) against the fitted centre (ciclex =
-        /// row, cicley = column). Radii are point-to-centre distances. A diameter is the sum of the
+        /// Scores the roundness of the edge points (row, col) against the fitted centre (circleRow,
+        /// circleCol). Radii are point-to-centre distances. A diameter is the sum of the
         /// radii of point i and point i+n/2, which treats those two points as opposite each other.
         /// That holds only when the points come in angular order and are spread evenly around the
         /// circle.
         /// </summary>
-        internal void Judge(HTuple row, HTuple col, double ciclex, double cicley, double ciclera)
+        internal void Judge(HTuple row, HTuple col, double circleRow, double circleCol, double circleRadius)
         {
-            // minX/minY end up at the point of largest radius and maxX/maxY at the point of
-            // smallest radius. The names are the reverse of what they hold.
-            double maxX = 0, maxY = 0, minX = 0, minY = 0, signal = 0;
+            double minRadiusRow = 0, minRadiusCol = 0, maxRadiusRow = 0, maxRadiusCol = 0, pointsOutside = 0;
             // Start values for the min/max search. With no points they are never replaced, and the
             // outputs are 1e8 and 0.
             double minRadius = 100000000, maxRadius = 0;
-            double TempR, TempZ, TempX;
+            double radius, oppositeRadius, diameter;
             double minD = 100000000, maxD = 0, averageD = 0;
             for (int i = 0; i < row.Length; i++)
             {
-                TempR = Math.Sqrt((row[i] - ciclex) * (row[i] - ciclex) +
-                    (col[i] - cicley) * (col[i] - cicley));//所有点到圆心距离
-                if (TempR > maxRadius)//最大半径
+                radius = Math.Sqrt((row[i] - circleRow) * (row[i] - circleRow) +
+                    (col[i] - circleCol) * (col[i] - circleCol));//所有点到圆心距离
+                if (radius > maxRadius)//最大半径
                 {
-                    minX = row[i];
-                    minY = col[i];
-                    maxRadius = TempR;
+                    maxRadiusRow = row[i];
+                    maxRadiusCol = col[i];
+                    maxRadius = radius;
                 }
-                if (TempR < minRadius)//最小半径
+                if (radius < minRadius)//最小半径
                 {
-                    maxX = row[i];
-                    maxY = col[i];
-                    minRadius = TempR;
+                    minRadiusRow = row[i];
+                    minRadiusCol = col[i];
+                    minRadius = radius;
                 }
-                if (TempR > ciclera)
+                if (radius > circleRadius)
                 {
-                    signal++;
+                    pointsOutside++;
                 }//大于理想半径
             }
             // Pairs point i with point i+n/2. For 30 points these are 0&15, 1&16 … 14&29. With an
@@ -614,29 +612,29 @@ namespace ZenviNo
             for (int i = 0; i < row.Length / 2; i++)
             {
                 //圆上某个点两端所有点到圆心的距离之和
-                TempR = Math.Sqrt((row[i] - ciclex) * (row[i] - ciclex) + (col[i] - cicley) * (col[i] - cicley));
-                TempZ = Math.Sqrt((row[i + row.Length / 2] - ciclex) * (row[i + row.Length / 2] - ciclex) + (col[i + row.Length / 2] - cicley) * (col[i + row.Length / 2] - cicley));
-                TempX = TempR + TempZ;
-                if (TempX > maxD)
+                radius = Math.Sqrt((row[i] - circleRow) * (row[i] - circleRow) + (col[i] - circleCol) * (col[i] - circleCol));
+                oppositeRadius = Math.Sqrt((row[i + row.Length / 2] - circleRow) * (row[i + row.Length / 2] - circleRow) + (col[i + row.Length / 2] - circleCol) * (col[i + row.Length / 2] - circleCol));
+                diameter = radius + oppositeRadius;
+                if (diameter > maxD)
                 {
-                    maxD = TempX; //最大直径
+                    maxD = diameter; //最大直径
                 }
-                if (TempX < minD)
+                if (diameter < minD)
                 {
-                    minD = TempX; //最小直径
+                    minD = diameter; //最小直径
                 }
-                averageD += TempX;
+                averageD += diameter;
             }
             //平均直径
             averageD = averageD / (row.Length / 2);
 
             HTuple Row11, Column11, Row21, Column21;
             HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out Row11, out Column11, out Row21, out Column21);
-            HRegion Regiao = new HRegion();
-            HRegion Regiao1 = new HRegion();
+            HRegion minRadiusMark = new HRegion();
+            HRegion maxRadiusMark = new HRegion();
             // Marks with radius 20 at the points of smallest (white) and largest (red) radius.
-            Regiao.GenCircle(maxX, maxY, 20);//最小半径
-            Regiao1.GenCircle(minX, minY, 20);//最大半径
+            minRadiusMark.GenCircle(minRadiusRow, minRadiusCol, 20);//最小半径
+            maxRadiusMark.GenCircle(maxRadiusRow, maxRadiusCol, 20);//最大半径
 
             if (UI_FindCircle.Instance.Visible)
             {
@@ -647,8 +645,8 @@ namespace ZenviNo
                 UI_FindCircle.Instance.cNumeric4.Value = Math.Round((maxD - minD) * Radiunum, 5).ToString();//圆度
 
                 UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.SetDraw("fill");
-                UI_FindCircle.Instance.hWindow_Final1.DispObj(Regiao, "white");
-                UI_FindCircle.Instance.hWindow_Final1.DispObj(Regiao1, "red");
+                UI_FindCircle.Instance.hWindow_Final1.DispObj(minRadiusMark, "white");
+                UI_FindCircle.Instance.hWindow_Final1.DispObj(maxRadiusMark, "red");
             }
             // Roundness is published as the largest minus the smallest paired diameter. For
             // example, diameters 201.4 and 198.9 give 2.5.
