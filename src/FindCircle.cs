@@ -33,9 +33,9 @@ namespace ZenviNo
         /// </summary>
         internal double LastExpectRow = 0.0, LastExpectCol = 0.0; //卡尺区域
         [NonSerialized]
-        private object sender = (object)new object();
+        private object linkedImage = (object)new object();
         [NonSerialized]
-        private object sender1 = (object)new object();
+        private object linkedPose = (object)new object();
         /// <summary>
         /// Name of the upstream image output. GetImage replaces it with the result of
         /// Machine.TranslationStr on every call.
@@ -209,10 +209,10 @@ namespace ZenviNo
                 if (Linkstring != null)
                 {
                     Linkstring = Machine.TranslationStr(Linkstring);
-                    sender = this.unitCell.GeOutPutParamByName(Linkstring, UI_FindCircle.Instance.linkControls1.DataType);
+                    linkedImage = this.unitCell.GeOutPutParamByName(Linkstring, UI_FindCircle.Instance.linkControls1.DataType);
                     // A linked output that is not an HImage throws here and ends in the catch,
                     // which returns false.
-                    this.Image = (HImage)sender;
+                    this.Image = (HImage)linkedImage;
                     if (this.Image != null)
                     {
                         // An HImage without an object behind it is treated the same as no image,
@@ -227,10 +227,10 @@ namespace ZenviNo
                 if (Linkstring0 != null)
                 {
                     Linkstring0 = Machine.TranslationStr(Linkstring0);
-                    sender1 = (object)this.unitCell.GeOutPutParamByName(Linkstring0, UI_FindCircle.Instance.linkControls2.DataType);
+                    linkedPose = (object)this.unitCell.GeOutPutParamByName(Linkstring0, UI_FindCircle.Instance.linkControls2.DataType);
                     // A missing upstream output clears the link. The tool then runs without
                     // following a position until the link is set again.
-                    if (sender1 == null)
+                    if (linkedPose == null)
                     {
 						switch (Machine.language)
 						{
@@ -257,7 +257,7 @@ namespace ZenviNo
                             // The upstream output may be a list of poses or a single pose. A
                             // single XYU fails this cast, and the inner catch reads it as one
                             // pose.
-                            L_result0 = (List<XYU>)sender1;
+                            L_result0 = (List<XYU>)linkedPose;
                             if (L_result0.Count > 0)
                             {
                                 // A first point at exactly (0,0) is taken as "no part found". The
@@ -278,7 +278,7 @@ namespace ZenviNo
                         {
                             // If this cast also fails, the exception reaches the outer catch and
                             // the method reports failure.
-                            L_result1  = (XYU)sender1;
+                            L_result1  = (XYU)linkedPose;
                             point1.Point.X = L_result1.Point.X;
                             point1.Point.Y = L_result1.Point.Y;
                             point1.U = L_result1.U;
@@ -559,11 +559,11 @@ namespace ZenviNo
                     UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "orange");
                 }
                 //显示结果圆
-                HXLDCont T2 = new HXLDCont();
+                HXLDCont resultContour = new HXLDCont();
                 // 1.5 is the point spacing of the result contour. The contour is empty when no
                 // circle was fitted.
-                T2 = model.GetMetrologyObjectResultContour("all", "all", 1.5);
-                UI_FindCircle.Instance.hWindow_Final1.DispObj(T2, "green");
+                resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
+                UI_FindCircle.Instance.hWindow_Final1.DispObj(resultContour, "green");
                 model.ClearMetrologyModel();
             }
             catch
@@ -833,10 +833,10 @@ namespace ZenviNo
                     }
 
                     circleCenter.Clear();
-                    List<Circle> circleCenter11 = new List<Circle>();
+                    List<Circle> refitCircles = new List<Circle>();
                     // One fresh metrology model per ring. Each model is cleared at the end of its
                     // branch.
-                    for (int D2 = 0; D2 < newExpectCircleCol.Count; D2++)
+                    for (int ring = 0; ring < newExpectCircleCol.Count; ring++)
                     {
                         HMetrologyModel model = new HMetrologyModel();
                         //创建模型
@@ -846,10 +846,10 @@ namespace ZenviNo
                         model.SetMetrologyModelImageSize((int)width[0], (int)height[0]);
 
                         //用指定卡尺的最终参数,在指定的模型句柄中添加测量对象
-                        model.AddMetrologyObjectCircleMeasure(newExpecCircleRow[D2], newExpectCircleCol[D2], newExpectCircleRadius[D2], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple());//绘制ROI框
+                        model.AddMetrologyObjectCircleMeasure(newExpecCircleRow[ring], newExpectCircleCol[ring], newExpectCircleRadius[ring], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple());//绘制ROI框
                         // Overwritten on each pass, so it keeps the centre of the last ring.
-                        LastExpectRow = newExpecCircleRow[D2]; //区域中心位置Y
-                        LastExpectCol = newExpectCircleCol[D2]; //区域中心位置X
+                        LastExpectRow = newExpecCircleRow[ring]; //区域中心位置Y
+                        LastExpectCol = newExpectCircleCol[ring]; //区域中心位置X
 
                         //根据点击对话框中的参数对应，设置其参数值（卡尺极性）
                         model.SetMetrologyObjectParam("all", "measure_transition", polarity);
@@ -910,11 +910,11 @@ namespace ZenviNo
                                 }
                             }
                         }
-                        HXLDCont xldCont11 = new HXLDCont();
+                        HXLDCont resultContour = new HXLDCont();
                         // For a circle, all_param gives row, column and radius. A length of at
                         // least 3 means HALCON fitted a circle.
                         HTuple results = model.GetMetrologyObjectResult("all", "all", "result_type", "all_param");
-                        xldCont11 = model.GetMetrologyObjectResultContour("all", "all", 1.5);
+                        resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
                         // Cleared on each ring, so after the loop only the last ring's circle is
                         // published.
                         if (circleresult != null)
@@ -945,10 +945,10 @@ namespace ZenviNo
                                     // (height/20+1 against height/90+1). For 900 visible rows that
                                     // is 46 pixels against 11.
                                     xldCont1.GenCrossContourXld(XY0.X, XY0.Y, (Row2 - Row1) / 20.0 + 1, 0);
-                                    HXLD T11 = new HXLD(xldCont1);
+                                    HXLD centerCross = new HXLD(xldCont1);
                                     //发布结果值
                                     List<HXLD> L_XLDs = new List<HXLD>();
-                                    L_XLDs.Add(T11);
+                                    L_XLDs.Add(centerCross);
                                     this.AddOutPutParam("卡尺点", DataType.圆对象集合.ToString(), L_XLDs);
                                     if (Runtool)
                                         UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, jobName == "查找大圆" ? "red":"green");
@@ -981,10 +981,10 @@ namespace ZenviNo
                                 HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple Row1, out HTuple Column1, out HTuple Row2, out HTuple Column2);
                                 xldCont1.GenCrossContourXld(Coordx, Coordy, (Row2 - Row1) / 90.0 + 1, 0);
 
-                                HXLD T1 = new HXLD(xldCont1);
+                                HXLD featureCrosses = new HXLD(xldCont1);
                                 //发布结果值
                                 List<HXLD> L_XLDs = new List<HXLD>();
-                                L_XLDs.Add(T1);
+                                L_XLDs.Add(featureCrosses);
                                 this.AddOutPutParam("拟合点", DataType.点对象集合.ToString(), L_XLDs);
                                 if (Runtool)
                                     UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "orange");//显示拟合点
@@ -1003,20 +1003,20 @@ namespace ZenviNo
                             if (displayCircle)
                             {
                                 if (Runtool)
-                                    UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont11, "green");
+                                    UI_FindCircle.Instance.hWindow_Final1.DispObj(resultContour, "green");
                                 else
                                 {
                                     if (Solution.starfrom)
                                     {
                                         if (!Operatoolrun)
-                                            GetImageWindowControl().hwc_imageWindow.DispObj(xldCont11, "green");
+                                            GetImageWindowControl().hwc_imageWindow.DispObj(resultContour, "green");
                                     }
                                 }
                             }
                             // Published even when no circle was fitted; the contour is then empty.
-                            HXLD T2 = new HXLD(xldCont11);
+                            HXLD resultCircle = new HXLD(resultContour);
                             //发布结果值
-                            this.AddOutPutParam("结果圆", DataType.圆对象.ToString(), T2);
+                            this.AddOutPutParam("结果圆", DataType.圆对象.ToString(), resultCircle);
                             HOperatorSet.ClearMetrologyModel(model);
                         }
                         else
@@ -1059,11 +1059,11 @@ namespace ZenviNo
                             if (displayCircle)
                             {
                                 if (Runtool)
-                                    UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont11, "green");
+                                    UI_FindCircle.Instance.hWindow_Final1.DispObj(resultContour, "green");
                                 else
                                 {
                                     if (!Operatoolrun)
-                                        GetImageWindowControl().hwc_imageWindow.DispObj(xldCont11, "green");
+                                        GetImageWindowControl().hwc_imageWindow.DispObj(resultContour, "green");
                                 }
                             }
                             // Edge points that the ignore step sorts and trims.
@@ -1076,7 +1076,7 @@ namespace ZenviNo
                                 // Distance from each edge point to the fitted contour. An empty
                                 // contour (no circle found) makes this throw, and the outer catch
                                 // then fails the run.
-                                HOperatorSet.DistancePc(xldCont11, Coordx[i], Coordy[i], out HTuple distance, out HTuple angle);
+                                HOperatorSet.DistancePc(resultContour, Coordx[i], Coordy[i], out HTuple distance, out HTuple angle);
                                 EdgePoint info = new EdgePoint();
                                 info.row = (double)Coordx[i];
                                 info.col = (double)Coordy[i];
@@ -1111,10 +1111,10 @@ namespace ZenviNo
                                 column[i] = (float)allInfos[i].col;
                             }
 
-                            // One entry is added per ring, so index D2 matches this ring. The
-                            // refitted circle is only drawn; circleresult and the outputs still
+                            // One entry is added per ring, so refitCircles[ring] belongs to this ring.
+                            // The refitted circle is only drawn; circleresult and the outputs still
                             // hold HALCON's circle.
-                            circleCenter11.Add(LeastSquaresFit(row, column));
+                            refitCircles.Add(LeastSquaresFit(row, column));
                             //显示结果圆
                             if (displayCircle)
                             {
@@ -1122,15 +1122,15 @@ namespace ZenviNo
                                 {
                                     //在图片显示控件中显示拟合圆
                                     HOperatorSet.SetColor(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, "green");
-                                    HOperatorSet.DispCircle(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, circleCenter11[D2].X, circleCenter11[D2].Y, circleCenter11[D2].R);
+                                    HOperatorSet.DispCircle(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, refitCircles[ring].X, refitCircles[ring].Y, refitCircles[ring].R);
                                 }
                                 else
                                 {
 
                                     //创建圆，这里通过XY创建圆
-                                    HOperatorSet.GenCircle(out HObject circle20, circleCenter11[D2].X, circleCenter11[D2].Y, circleCenter11[D2].R);
+                                    HOperatorSet.GenCircle(out HObject refitCircle, refitCircles[ring].X, refitCircles[ring].Y, refitCircles[ring].R);
                                     HOperatorSet.SetColor(GetImageWindowControl().WindowHandle, "green");
-                                    HOperatorSet.DispObj(circle20, GetImageWindowControl().WindowHandle);
+                                    HOperatorSet.DispObj(refitCircle, GetImageWindowControl().WindowHandle);
                                 }
 
                             }
@@ -1147,8 +1147,8 @@ namespace ZenviNo
                                     Column2[i] = allInfos[i].col;
                                 }
                                 HXLDCont xldCont1 = new HXLDCont();
-                                HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple Row1, out HTuple Column1, out HTuple Row_Left_top, out HTuple Col_Right_botm);
-                                xldCont1.GenCrossContourXld(Row2, Column2, (Row_Left_top - Row1) / 90.0 + 1, 0);
+                                HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple Row1, out HTuple Column1, out HTuple Row21, out HTuple Column21);
+                                xldCont1.GenCrossContourXld(Row2, Column2, (Row21 - Row1) / 90.0 + 1, 0);
                                 if (Runtool)
                                     UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "#ffb529");//显示拟合点
                                 else
@@ -1165,7 +1165,7 @@ namespace ZenviNo
                                     Row3[i - (allInfos.Count - ignoreNum)] = allInfos[i].row;
                                     Column3[i - (allInfos.Count - ignoreNum)] = allInfos[i].col;
                                 }
-                                xldCont1.GenCrossContourXld(Row3, Column3, (Row_Left_top - Row1) / 90.0 + 1, 0);
+                                xldCont1.GenCrossContourXld(Row3, Column3, (Row21 - Row1) / 90.0 + 1, 0);
                                 if (Runtool)
                                     UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "red");//显示忽略点
                                 else
@@ -1190,13 +1190,13 @@ namespace ZenviNo
                         {
                             if (L_result.Count != 0)
                                 L_result.Clear();
-                            XYU L_result5 = new XYU();
+                            XYU centerPoint = new XYU();
                             // The published point is rounded to 3 decimals; the X/Y outputs below
                             // are rounded to 5.
-                            L_result5.Point.X = Math.Round(circleresult[0], 3);
-                            L_result5.Point.Y = Math.Round(circleresult[1], 3);
-                            L_result5.U = 0;
-                            L_result.Add(L_result5);
+                            centerPoint.Point.X = Math.Round(circleresult[0], 3);
+                            centerPoint.Point.Y = Math.Round(circleresult[1], 3);
+                            centerPoint.U = 0;
+                            L_result.Add(centerPoint);
                         }
 
 
@@ -1281,13 +1281,13 @@ namespace ZenviNo
         {
             try
             {
-                string S_2 = ((RadioButton)sender).Name;
+                string buttonName = ((RadioButton)sender).Name;
                 UI_FindCircle.Instance.hWindow_Final1.DrawModel = true;
                 UI_FindCircle.Instance.hWindow_Final1.Focus();
                 HTuple button = null;
                 HTuple hv_mouseX = null;
                 HTuple hv_mouseY = null;
-                HRegion brush_region1 = new HRegion();
+                HRegion brushAtMouse = new HRegion();
                 // A copy of the image, so each pass redraws it without the brush drawn on the pass
                 // before.
                 HObject imageCopy = new HObject(Image);
@@ -1315,7 +1315,7 @@ namespace ZenviNo
                         return;
                     }
                     // The brush's area centre is the anchor moved onto the mouse position below.
-                    brush_region.AreaCenter(out HTuple br, out HTuple bc);
+                    brush_region.AreaCenter(out HTuple brushRow, out HTuple brushCol);
                     UI_FindCircle.Instance.hWindow_Final1.HobjectToHimage(Image);
                     UI_FindCircle.Instance.hWindow_Final1.DispObj(final_region);
                     newExpecCircleRow.Clear();
@@ -1345,7 +1345,7 @@ namespace ZenviNo
                     HOperatorSet.SetMetrologyModelImageSize(handleIDs, width[0], height[0]);
 
                     //用指定卡尺的最终参数,在指定的模型句柄中添加测量对象
-                    HOperatorSet.AddMetrologyObjectCircleMeasure(handleIDs, newExpecCircleRow[0], newExpectCircleCol[0], newExpectCircleRadius[0], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple(),out HTuple width1);//绘制ROI框
+                    HOperatorSet.AddMetrologyObjectCircleMeasure(handleIDs, newExpecCircleRow[0], newExpectCircleCol[0], newExpectCircleRadius[0], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple(),out HTuple objectIndex);//绘制ROI框
 
                     //根据点击对话框中的参数对应，设置其参数值（卡尺极性）
                     HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_transition", polarity);
@@ -1376,7 +1376,7 @@ namespace ZenviNo
 
                     Application.DoEvents();
 
-                    switch (S_2)
+                    switch (buttonName)
                                      {
 
                         case "radioButton2":
@@ -1446,8 +1446,8 @@ namespace ZenviNo
                                 HOperatorSet.GenRectangle1(out rect, 0, 0, height2, width2);
                                 HOperatorSet.Difference(rect, final_region, out rect);
                            
-                                HOperatorSet.ReduceDomain(Image, rect, out HObject o1);
-                                HOperatorSet.CropDomain(o1, out HObject ho_ImageReduced);
+                                HOperatorSet.ReduceDomain(Image, rect, out HObject imageReduced);
+                                HOperatorSet.CropDomain(imageReduced, out HObject ho_ImageReduced);
                                 HOperatorSet. ApplyMetrologyModel(ho_ImageReduced, handleIDs);
                                 HOperatorSet.GetMetrologyObjectMeasures(out HObject caliperContours, handleIDs, "all", "all", out HTuple Row1, out HTuple Column1);
                                 HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple hv_Row11, out HTuple hv_Column11, out HTuple hv_Row21, out HTuple hv_Column21);
@@ -1466,16 +1466,16 @@ namespace ZenviNo
                         if (hv_mouseX >= 0 && hv_mouseY >= 0)
                         {
                             //根据mask区域位置生成原图像区域
-                            homMat2D.VectorAngleToRigid(br, bc, 0, hv_mouseX, hv_mouseY, 0);
-                            brush_region1 = brush_region.AffineTransRegion(homMat2D, "nearest_neighbor");
+                            homMat2D.VectorAngleToRigid(brushRow, brushCol, 0, hv_mouseX, hv_mouseY, 0);
+                            brushAtMouse = brush_region.AffineTransRegion(homMat2D, "nearest_neighbor");
                             UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.SetColor("yellow");
                             UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.SetLineStyle(new HTuple());
-                            UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.DispObj(brush_region1);
+                            UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.DispObj(brushAtMouse);
                             HOperatorSet.SetSystem("flush_graphic", "true");
                             //当点击鼠标时
                             if ((int)button  == 1)
                             {
-                                switch (S_2)
+                                switch (buttonName)
                                 {
                                     case "radioButton2":
                                         if (final_region.IsInitialized())
@@ -1483,19 +1483,19 @@ namespace ZenviNo
                                             // Union2 returns a new region. The old one is disposed
                                             // to free its HALCON memory before the reference is
                                             // replaced.
-                                            HRegion unionRegion = final_region.Union2(brush_region1);
+                                            HRegion unionRegion = final_region.Union2(brushAtMouse);
                                             final_region.Dispose();
                                             final_region = unionRegion;
                                         }
                                         else
-                                            final_region = new HRegion(brush_region1);
+                                            final_region = new HRegion(brushAtMouse);
 
                                         break;
 
                                     case "radioButton3":
                                         // Difference returns a new region. The old mask is
                                         // disposed before the reference is replaced.
-                                        HRegion differenceRegion = final_region.Difference(brush_region1);
+                                        HRegion differenceRegion = final_region.Difference(brushAtMouse);
                                         final_region.Dispose();
                                         final_region = differenceRegion;
 
