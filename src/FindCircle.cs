@@ -33,9 +33,9 @@ namespace ZenviNo
         /// </summary>
         internal double LastExpectRow = 0.0, LastExpectCol = 0.0; //卡尺区域
         [NonSerialized]
-        private object linkedImage = (object)new object();
+        private object linkedImage = new object();
         [NonSerialized]
-        private object linkedPose = (object)new object();
+        private object linkedPose = new object();
         /// <summary>
         /// Name of the upstream image output. GetImage replaces it with the result of
         /// Machine.TranslationStr on every call.
@@ -145,9 +145,7 @@ namespace ZenviNo
 
             // Default brush: a disc of radius 30. Its position does not matter because Work
             // recentres it on the mouse.
-            HRegion br = new HRegion();
-            br.GenCircle(50, 50, 30);
-            brush_region = br;
+            brush_region.GenCircle(50, 50, 30);
             // Starts as an empty object so that IsInitialized holds and the mask steps work before
             // any painting.
             final_region.GenEmptyObj();
@@ -219,7 +217,7 @@ namespace ZenviNo
                         // so callers only need to test for null.
                         if (!this.Image.IsInitialized())
                         {
-                            this.Image = (HImage)null;
+                            this.Image = null;
                         }
                     }
                 }
@@ -227,7 +225,7 @@ namespace ZenviNo
                 if (Linkstring0 != null)
                 {
                     Linkstring0 = Machine.TranslationStr(Linkstring0);
-                    linkedPose = (object)this.unitCell.GeOutPutParamByName(Linkstring0, UI_FindCircle.Instance.linkControls2.DataType);
+                    linkedPose = this.unitCell.GeOutPutParamByName(Linkstring0, UI_FindCircle.Instance.linkControls2.DataType);
                     // A missing upstream output clears the link. The tool then runs without
                     // following a position until the link is set again.
                     if (linkedPose == null)
@@ -358,9 +356,7 @@ namespace ZenviNo
                     // Rigid transform from the reference pose to the current pose. It only moves
                     // and rotates, so the radius is kept unchanged.
                     HOperatorSet.VectorAngleToRigid(templatePose[0].Point.X, templatePose[0].Point.Y, templatePose[0].U, point1.Point.X, point1.Point.Y, point1.U, out HTuple ho_HomMat2D);
-                    HOperatorSet.AffineTransPixel(ho_HomMat2D, L_regions[0].getModelData()[0], L_regions[0].getModelData()[1], out HTuple row1, out HTuple col1);
-                    row =  row1;
-                    col = col1;
+                    HOperatorSet.AffineTransPixel(ho_HomMat2D, L_regions[0].getModelData()[0], L_regions[0].getModelData()[1], out row, out col);
                     radius = L_regions[0].getModelData()[2].D;
                 }
                 else
@@ -455,8 +451,6 @@ namespace ZenviNo
             {
                 // Any HALCON error below is swallowed, so a failed preview only leaves the window
                 // partly drawn.
-                HXLDCont xldCont = new HXLDCont();
-
                 if (Image == null)
                     return;
                 if (L_result0.Count != 0)
@@ -521,7 +515,6 @@ namespace ZenviNo
                 // path, and an empty mask leaves the whole image rectangle in the domain.
                 if (final_region != null)
                 {
-                    HImage ho_ImageReduced;
                     Image.GetImageSize(out HTuple width2, out HTuple height2);
                     HRegion rect = new HRegion();
                     // Full-image rectangle minus the mask. The calipers then find no edges in
@@ -529,7 +522,7 @@ namespace ZenviNo
                     rect.GenRectangle1(0, 0, height2, width2);
                     rect = rect.Difference(final_region);
 
-                    ho_ImageReduced = Image.ReduceDomain(rect);
+                    HImage ho_ImageReduced = Image.ReduceDomain(rect);
                     ho_ImageReduced = ho_ImageReduced.CropDomain();
                     model.ApplyMetrologyModel(ho_ImageReduced);
                 }
@@ -539,7 +532,7 @@ namespace ZenviNo
                 }
                 // Edge point rows and columns are read here and reused below. The second call in
                 // the displayFeature block returns the same points.
-                xldCont = model.GetMetrologyObjectMeasures("all", "all", out HTuple row1, out HTuple column);
+                HXLDCont xldCont = model.GetMetrologyObjectMeasures("all", "all", out HTuple row1, out HTuple column);
                 UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow.ClearWindow();
                 UI_FindCircle.Instance.hWindow_Final1.HobjectToHimage(Image);
                 if (showROI)
@@ -559,10 +552,9 @@ namespace ZenviNo
                     UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "orange");
                 }
                 //显示结果圆
-                HXLDCont resultContour = new HXLDCont();
                 // 1.5 is the point spacing of the result contour. The contour is empty when no
                 // circle was fitted.
-                resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
+                HXLDCont resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
                 UI_FindCircle.Instance.hWindow_Final1.DispObj(resultContour, "green");
                 model.ClearMetrologyModel();
             }
@@ -910,11 +902,10 @@ namespace ZenviNo
                                 }
                             }
                         }
-                        HXLDCont resultContour = new HXLDCont();
                         // For a circle, all_param gives row, column and radius. A length of at
                         // least 3 means HALCON fitted a circle.
                         HTuple results = model.GetMetrologyObjectResult("all", "all", "result_type", "all_param");
-                        resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
+                        HXLDCont resultContour = model.GetMetrologyObjectResultContour("all", "all", 1.5);
                         // Cleared on each ring, so after the loop only the last ring's circle is
                         // published.
                         if (circleresult != null)
