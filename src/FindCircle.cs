@@ -26,7 +26,7 @@ namespace ZenviNo
         [NonSerialized]
         internal HXLDCont contours;
         [NonSerialized]
-        private HTuple handleIDs;//卡尺参数
+        private HTuple metrologyHandle;//卡尺参数
         /// <summary>
         /// These are not marked NonSerialized, so they are saved with the tool. They always hold
         /// the centre of the last ring placed in ExeModule.
@@ -1331,27 +1331,27 @@ namespace ZenviNo
                     }
                     // Created once for the whole painting session and released in the finally
                     // block, so every early return still frees it.
-                    HOperatorSet.CreateMetrologyModel(out handleIDs);
+                    HOperatorSet.CreateMetrologyModel(out metrologyHandle);
                     HOperatorSet.GetImageSize(Image, out HTuple width, out HTuple height);
-                    HOperatorSet.SetMetrologyModelImageSize(handleIDs, width[0], height[0]);
+                    HOperatorSet.SetMetrologyModelImageSize(metrologyHandle, width[0], height[0]);
 
                     //用指定卡尺的最终参数,在指定的模型句柄中添加测量对象
-                    HOperatorSet.AddMetrologyObjectCircleMeasure(handleIDs, newExpecCircleRow[0], newExpectCircleCol[0], newExpectCircleRadius[0], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple(),out HTuple objectIndex);//绘制ROI框
+                    HOperatorSet.AddMetrologyObjectCircleMeasure(metrologyHandle, newExpecCircleRow[0], newExpectCircleCol[0], newExpectCircleRadius[0], ringRadiusLength, 5, 1, 30, new HTuple(), new HTuple(),out HTuple objectIndex);//绘制ROI框
 
                     //根据点击对话框中的参数对应，设置其参数值（卡尺极性）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_transition", polarity);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "measure_transition", polarity);
                     //根据点击对话框中的参数对应，设置其参数值（卡尺数量）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "num_measures", cliperNum);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "num_measures", cliperNum);
                     //设置卡尺参数（卡尺半径长度）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_length1", ringRadiusLength);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "measure_length1", ringRadiusLength);
                     //设置卡尺参数（卡尺宽度）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_length2", caliperWidth);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "measure_length2", caliperWidth);
                     //设置卡尺参数（卡尺阈值）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_threshold", threshold);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "measure_threshold", threshold);
                     //设置卡尺参数（卡尺取点位置）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "measure_select", edgeSelect);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "measure_select", edgeSelect);
                     //设置卡尺参数（卡尺忽略噪点）
-                    HOperatorSet.SetMetrologyObjectParam(handleIDs, "all", "min_score", minScore);
+                    HOperatorSet.SetMetrologyObjectParam(metrologyHandle, "all", "min_score", minScore);
 
                    UI_FindCircle.Instance.hWindow_Final1.ClearWindow();
 					UI_FindCircle.Instance.hWindow_Final1.HobjectToHimage(Image);//首先显示输入的图像
@@ -1439,13 +1439,13 @@ namespace ZenviNo
                            
                                 HOperatorSet.ReduceDomain(Image, rect, out HObject imageReduced);
                                 HOperatorSet.CropDomain(imageReduced, out HObject ho_ImageReduced);
-                                HOperatorSet. ApplyMetrologyModel(ho_ImageReduced, handleIDs);
-                                HOperatorSet.GetMetrologyObjectMeasures(out HObject caliperContours, handleIDs, "all", "all", out HTuple Row1, out HTuple Column1);
+                                HOperatorSet. ApplyMetrologyModel(ho_ImageReduced, metrologyHandle);
+                                HOperatorSet.GetMetrologyObjectMeasures(out HObject caliperContours, metrologyHandle, "all", "all", out HTuple Row1, out HTuple Column1);
                                 HOperatorSet.GetPart(UI_FindCircle.Instance.hWindow_Final1.getHWindowControl().HalconWindow, out HTuple hv_Row11, out HTuple hv_Column11, out HTuple hv_Row21, out HTuple hv_Column21);
                                 HOperatorSet.GenCrossContourXld(out HObject xldCont1, Row1, Column1, (hv_Row21 - hv_Row11) / 90.0 + 1, 0);
                                 UI_FindCircle.Instance.hWindow_Final1.DispObj(caliperContours, "blue");//显示卡尺
                                 UI_FindCircle.Instance.hWindow_Final1.DispObj(xldCont1, "orange");//显示拟合点
-                                HOperatorSet.GetMetrologyObjectResultContour(out HObject ho_ClosedContour1, handleIDs, "all", "all", 1.5);
+                                HOperatorSet.GetMetrologyObjectResultContour(out HObject ho_ClosedContour1, metrologyHandle, "all", "all", 1.5);
                                 UI_FindCircle.Instance.hWindow_Final1.DispObj(ho_ClosedContour1, "green");  //显示拟合结果  
                             }
                             catch
@@ -1507,7 +1507,7 @@ namespace ZenviNo
                     UI_FindCircle.Instance.hWindow_Final1.HobjectToHimage(Image);
                     UI_FindCircle.Instance.hWindow_Final1.DispObj(final_region,"blue");
                     UI_FindCircle.Instance.hWindow_Final1.DrawModel = false;
-                    HOperatorSet.ClearMetrologyModel(handleIDs);
+                    HOperatorSet.ClearMetrologyModel(metrologyHandle);
                 }
             }
             catch (Exception ex)
